@@ -16,9 +16,10 @@ namespace WelleRio.Sample
 		private static extern int CreateBindCtx(uint reserved, out IBindCtx ppbc);
 
 		/// <summary>
-		/// Prefers an already running instance and otherwise starts a new one by class ID. Returns
-		/// null only if both fail. Failures while loading the add-in are swallowed, so the instance
-		/// is still returned.
+		/// Prefers an already running instance, otherwise starts a new one by class ID, and otherwise
+		/// creates the interop's coclass with new SldWorks() (where there is no COM, the stand-in).
+		/// Returns null only if all three fail. Failures while loading the add-in are swallowed, so
+		/// the instance is still returned.
 		/// </summary>
 		private static SldWorks ConnectToSW()
 		{
@@ -35,7 +36,14 @@ namespace WelleRio.Sample
 				}
 				catch (Exception d)
 				{
-					return null;
+					try
+					{
+						swApp = new SldWorks();
+					}
+					catch (Exception)
+					{
+						return null;
+					}
 				}
 
 			}
@@ -113,8 +121,26 @@ namespace WelleRio.Sample
 			string outFilePath = null;
 			int errors = 0;
 			int warnings = 0;
+			int docType = GetDocType(transfermPath);
+			ModelDoc2 swPartDoc = swApp.OpenDoc6(transfermPath, docType, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, "", ref errors, ref warnings);
+			swApp.ActivateDoc(transfermPath);
+
+			// The output sits beside the input, e.g. "a.SLDPRT" gives "a.STEP".
+			outFilePath = Path.ChangeExtension(transfermPath, ".STEP");
+			swPartDoc.SaveAs3(outFilePath, 0, (int)swSaveAsOptions_e.swSaveAsOptions_Silent);
+
+			swApp.CloseDoc(transfermPath);
+			swApp.CloseAllDocuments(true);
+			return 1;
+		}
+
+		/// <summary>
+		/// The document type of a part, assembly or drawing path, by its extension.
+		/// </summary>
+		private static int GetDocType(string path)
+		{
 			int docType = default;
-			switch (Path.GetExtension(transfermPath).ToLower())
+			switch (Path.GetExtension(path).ToLower())
 			{
 				case ".sldprt":
 					docType = (int)swDocumentTypes_e.swDocPART;
@@ -128,16 +154,25 @@ namespace WelleRio.Sample
 				default:
 					throw new ArgumentException("Unsupported file type");
 			}
-			ModelDoc2 swPartDoc = swApp.OpenDoc6(transfermPath, docType, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, "", ref errors, ref warnings);
-			swApp.ActivateDoc(transfermPath);
+			return docType;
+		}
 
-			// The output sits beside the input, e.g. "a.SLDPRT" gives "a.STEP".
-			outFilePath = Path.ChangeExtension(transfermPath, ".STEP");
-			swPartDoc.SaveAs3(outFilePath, 0, (int)swSaveAsOptions_e.swSaveAsOptions_Silent);
-
-			swApp.CloseDoc(transfermPath);
-			swApp.CloseAllDocuments(true);
-			return 1;
+		/// <summary>
+		/// Opens the document silently, writes each pair as a file-level custom property, replacing
+		/// a value that is there, then saves the document silently and closes it. The type comes
+		/// from the extension, as for transformSmallStep.
+		/// </summary>
+		private static void WriteAttr(string path, Dictionary<string, string> attributes, ISldWorks swApp)
+		{
+			int errors = 0;
+			int warnings = 0;
+			ModelDoc2 swModelDoc = swApp.OpenDoc6(path, GetDocType(path), (int)swOpenDocOptions_e.swOpenDocOptions_Silent, "", ref errors, ref warnings);
+			foreach (var attribute in attributes)
+			{
+				BomCreator.AddCustomProperty(swModelDoc, attribute.Key, attribute.Value);
+			}
+			swModelDoc.Save3((int)swSaveAsOptions_e.swSaveAsOptions_Silent, ref errors, ref warnings);
+			swApp.CloseDoc(path);
 		}
 
 		/// <summary>
