@@ -67,6 +67,14 @@ namespace WelleRio.Sample
             return swModelDoc;
         }
 
+        /// <summary>
+        /// 添加用户属性: 写入文件级属性, 已有的值被替换; 不保存
+        /// </summary>
+        internal static void AddCustomProperty(ModelDoc2 swModel, string name, string value)
+        {
+            swModel.Extension.get_CustomPropertyManager("").Add3(name, (int)swCustomInfoType_e.swCustomInfoText, value, (int)swCustomPropertyAddOption_e.swCustomPropertyReplaceValue);
+        }
+
         private static void InsertPartIntoAssembly(string partPath, AssemblyDoc swAssembly, ISldWorks swApp)
         {
             // partPath is the node name without an extension. The component is placed at the
