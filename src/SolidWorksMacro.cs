@@ -24,6 +24,7 @@ public partial class SolidWorksMacro
 
         // 打开文档
         swModel = swApp.OpenDoc6(path, (int)swDocumentTypes_e.swDocASSEMBLY, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, "", ref errors, ref warnings);
+        assy = (AssemblyDoc)swModel;
         AttachEventHandlers(); // 连接事件处理器
         swModelDocExt = swModel.Extension;
 
@@ -111,6 +112,15 @@ public partial class SolidWorksMacro
     public void AttachEventHandlers()
     {
         AttachSWEvents();
+    }
+
+    /// <summary>
+    /// Subscribes the rename handlers below to the events of the assembly in assy.
+    /// </summary>
+    public void AttachSWEvents()
+    {
+        assy.RenamedDocumentNotify += assy_RenamedDocumentNotify;
+        assy.RenameItemNotify += assy_RenameItemNotify;
     }
 
     public int assy_RenameItemNotify(int entType, string oldName, string newName)
