@@ -38,7 +38,7 @@ namespace SolidWorks.Interop.sldworks
             app.Open.Add(this);
             if (path == null) return;
             lines.AddRange(File.ReadAllLines(path));
-            foreach (string component in Entries(ComponentEntry).ToList())
+            foreach (string component in Entries(ComponentEntry))
             {
                 Add(app.Load(Resolve(path, component)));
             }
