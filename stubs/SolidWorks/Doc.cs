@@ -301,11 +301,10 @@ namespace SolidWorks.Interop.sldworks
             return found.Length == 0 ? null : found;
         }
 
-        /// <summary>Adds a component for the open document whose path, with or without its extension, is compName.</summary>
+        /// <summary>Adds a component for the open document whose path is compName.</summary>
         public bool AddComponent(string compName, double x, double y, double z)
         {
-            string path = Path.GetFullPath(compName);
-            Doc doc = app.Open.Find(d => d.FilePath == path || d.FilePath != null && Path.ChangeExtension(d.FilePath, null) == path);
+            Doc doc = app.Find(compName);
             if (doc == null) return false;
             lines.Add(ComponentEntry);
             Add(doc);

@@ -77,9 +77,9 @@ namespace WelleRio.Sample
 
         private static void InsertPartIntoAssembly(string partPath, AssemblyDoc swAssembly, ISldWorks swApp)
         {
-            // partPath is the node name without an extension. The component is placed at the
-            // origin (0,0,0).
-            swAssembly.AddComponent(partPath, 0, 0, 0);
+            // partPath is the node name without an extension; the part was saved with ".SLDPRT"
+            // added, so that name finds it. The component is placed at the origin (0,0,0).
+            swAssembly.AddComponent(string.Format("{0}.SLDPRT",partPath), 0, 0, 0);
         }
 
     }
