@@ -28,13 +28,13 @@ namespace WelleRio.Sample
 			{
 				swApp = (SldWorks)Marshal.GetActiveObject("SldWorks.Application");
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 				try
 				{
 					swApp = (SldWorks)Activator.CreateInstance(Marshal.GetTypeFromCLSID(Guid.Parse("0A5BC87B-FDBF-4A0B-BC8A-DE1271220E81")));
 				}
-				catch (Exception d)
+				catch (Exception)
 				{
 					try
 					{
@@ -54,7 +54,7 @@ namespace WelleRio.Sample
 				{
 					swApp.LoadAddIn(addinPath);
 				}
-				catch (Exception e)
+				catch (Exception)
 				{
 					throw;
 				}
@@ -74,7 +74,7 @@ namespace WelleRio.Sample
 		{
 			swApp.Visible = true;
 
-			AssemblyDoc swModelDoc = (AssemblyDoc)swApp.NewAssembly();
+			swApp.NewAssembly();
 
 			return 1;
 		}
@@ -87,8 +87,8 @@ namespace WelleRio.Sample
 		/// </summary>
 		private static void renameFiles(string path, ISldWorks swApp,Dictionary<string,string> attributes)
 		{
-			SolidWorksMacro s = new SolidWorksMacro();
-			s.renameFiles(path,swApp,attributes);
+			SolidWorksMacro macro = new SolidWorksMacro();
+			macro.renameFiles(path,swApp,attributes);
 			string name;
 			attributes.TryGetValue(Path.GetFileName(path), out name);
 			if (!string.IsNullOrEmpty(name))
@@ -219,7 +219,7 @@ namespace WelleRio.Sample
 			string outFilePath = null;
 			int errors = 0;
 			int warnings = 0;
-			string[] sheetNames = null; ;
+			string[] sheetNames = null;
 
 			outFilePath = Path.ChangeExtension(transfermPath, ".pdf");
 			swApp.Visible = false;
@@ -231,8 +231,7 @@ namespace WelleRio.Sample
 			swDraw = (DrawingDoc)swModeldoc;
 
 			sheetNames = (string[])swDraw.GetSheetNames();
-			int sheetCount = 0;
-			sheetCount = sheetNames.Length;
+			int sheetCount = sheetNames.Length;
 			int i = 0;
 			object[] SheetArray = new object[sheetCount];
 			DispatchWrapper[] sheetDispatch = new DispatchWrapper[sheetCount];
