@@ -42,7 +42,6 @@ public partial class SolidWorksMacro
         {
             foreach (Component2 obj in objs)
             {
-                string componentName = obj.Name2;
                 // The component is selected first because RenameDocument acts on the current
                 // selection, which is read back on the next lines.
                 bool isSelected = swModelDocExt.SelectByID2(obj.GetSelectByIDString(), "COMPONENT", 0, 0, 0, false, 0, null, 0);
@@ -72,8 +71,7 @@ public partial class SolidWorksMacro
 
                                     swModel.Save3((int)swSaveAsOptions_e.swSaveAsOptions_Silent, ref errors, ref warnings);
                                     swModelDocExt.HasRenamedDocuments();
-                                    string path2 = swComp.GetPathName();
-                                    oldPathsSet.Add(path2);
+                                    oldPathsSet.Add(swComp.GetPathName());
                                 }
 
 
